@@ -536,11 +536,11 @@ namespace DRASANEX.nantToVSTools
                                 String fname = Path.GetFileName(topfolder);
                                 if (fname == "tool" || fname == "test" || fname == "example")
                                 {
-                                    file = Path.GetFullPath(Path.GetDirectoryName(file) + "\\..\\..\\..\\" + Path.GetFileName(file));
+                                    file = Path.GetFullPath(Normalize(Path.GetDirectoryName(file) + "\\..\\..\\..\\" + Path.GetFileName(file)));
                                 }
                                 else
                                 {
-                                    file = Path.GetFullPath(Path.GetDirectoryName(file) + "\\..\\..\\" + Path.GetFileName(file));
+                                    file = Path.GetFullPath(Normalize(Path.GetDirectoryName(file) + "\\..\\..\\" + Path.GetFileName(file)));
                                 }
                             }
 
@@ -642,7 +642,7 @@ namespace DRASANEX.nantToVSTools
             
             if (matching_sccLocalPath)
             {
-                common_base_folder[0] = Path.GetFullPath(globalProperties["SccLocalPath"]);
+                common_base_folder[0] = Path.GetFullPath(Normalize(globalProperties["SccLocalPath"]));
             }
 
             for (int c = 1; c < xmlDocList.Count; c++)
@@ -655,7 +655,7 @@ namespace DRASANEX.nantToVSTools
                         matching_sccLocalPath = false;
 
                     if (matching_sccLocalPath)
-                        common_base_folder[c] = Path.GetFullPath(tempProperties["SccLocalPath"]);
+                        common_base_folder[c] = Path.GetFullPath(Normalize(tempProperties["SccLocalPath"]));
                 }
 
                 List<String> remove = new List<string>();
@@ -748,7 +748,7 @@ namespace DRASANEX.nantToVSTools
                             // An Include with no directory separator, such as "main.cpp", is
                             // written unchanged, so a bare file name keeps resolving against the
                             // merged project's own folder.
-                            if (attVal.IndexOfAny(new char[] { Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar }) > -1)
+                            if (Normalize(attVal).IndexOfAny(new char[] { Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar }) > -1)
                             {
                                 if (!Path.IsPathRooted(attVal))
                                 {

@@ -460,7 +460,7 @@ namespace DRASANEX.nantToVSTools
                         }
                     }
 
-					File.Copy(srcFilename, filename, true);
+					File.Copy(NantToVSTools.Normalize(srcFilename), NantToVSTools.Normalize(filename), true);
 				}
 			}
 
@@ -1528,7 +1528,7 @@ namespace DRASANEX.nantToVSTools
 											foreach (string projName6 in projNames2)
 											{
 												string fileName = GetProjectFileName(projBuildDir, "runtime", projNameString3, projName6, false, nlProjs.Item(i).Attributes["type"]);
-												ProjectInfo PI2 = (ProjectInfo)ProjectInfos[fileName];
+												ProjectInfo PI2 = (ProjectInfo)ProjectInfos[NantToVSTools.Normalize(fileName)];
 
 												if (projModules != null)
 												{

@@ -686,7 +686,7 @@ namespace DRASANEX.nantToVSTools
                 if (!ASolutionFile.unitTestSectionList.Contains(file))
                 {
                     String projDir = Path.GetDirectoryName(slnPath);
-                    String path = Path.Combine(projDir, file);
+                    String path = NantToVSTools.Normalize(Path.Combine(projDir, file));
                     ASolutionFile.unitTestSectionList.Add(file, path);
                 }
             }
@@ -732,10 +732,10 @@ namespace DRASANEX.nantToVSTools
                             if (!Path.IsPathRooted(fileName))
                             {
                                 fileName = Path.GetFullPath(
-                                            Path.Combine(
+                                            NantToVSTools.Normalize(Path.Combine(
                                                     Path.GetDirectoryName(this.slnPath),
                                                     projFile
-                                                )
+                                                ))
                                             );
                             }
                         }

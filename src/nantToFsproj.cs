@@ -938,8 +938,8 @@ namespace DRASANEX.nantToVSTools
                         throw new BuildException(message);
                     }
 
-                    string Name = Marshal.GetTypeLibName(typelib);
-                    Guid LIBID = Marshal.GetTypeLibGuid(typelib);
+                    string Name;
+                    typelib.GetDocumentation(-1, out Name, out _, out _, out _);
 
                     IntPtr libptr = IntPtr.Zero;
                     typelib.GetLibAttr(out libptr);
@@ -947,6 +947,7 @@ namespace DRASANEX.nantToVSTools
                     // Version numbers and LCID come from the library attributes, so the COM
                     // reference matches the type library on disk.
                     System.Runtime.InteropServices.ComTypes.TYPELIBATTR attr = (System.Runtime.InteropServices.ComTypes.TYPELIBATTR)Marshal.PtrToStructure(libptr, typeof(System.Runtime.InteropServices.ComTypes.TYPELIBATTR));
+                    Guid LIBID = attr.guid;
 
                     writer.WriteStartElement("COMReference");
                     writer.WriteAttributeString("Include", NantToVSTools.NormalizePath(Name));

@@ -1,0 +1,3 @@
+module Util
+
+let greet name = "Hello, " + name
