@@ -63,8 +63,11 @@ namespace NAnt.Core
 			Dictionary<string, Type> taskTypes = new Dictionary<string, Type>();
 			foreach (Assembly assembly in taskAssemblies)
 				foreach (Type type in assembly.GetTypes())
-					if (!type.IsAbstract && type.GetCustomAttribute<TaskNameAttribute>() != null)
-						taskTypes[type.GetCustomAttribute<TaskNameAttribute>().Name] = type;
+				{
+					TaskNameAttribute taskName = type.GetCustomAttribute<TaskNameAttribute>();
+					if (!type.IsAbstract && taskName != null)
+						taskTypes[taskName.Name] = type;
+				}
 
 			buildFile = Path.GetFullPath(buildFile);
 			XmlDocument doc = new XmlDocument();
