@@ -79,8 +79,9 @@ namespace DRASANEX.nantToVSTools
         /// </summary>
         public static string GetRelativePathAgainstFinalSolutionPath(string slnPath, string path, bool isFolder)
         {
-            string fullPath = NantToVSTools.Normalize(Path.Combine(Path.GetDirectoryName(slnPath), path.Replace(@"\\", @"\")));
-            string relativePath = NantToVSTools.GetRelativeFileName(fullPath, Path.GetDirectoryName(finalSolutionFilePath)).Replace(Path.DirectorySeparatorChar, '\\');
+            // GetRelativeFileName normalizes the separators and makes the path full.
+            string solutionPath = Path.Combine(Path.GetDirectoryName(slnPath), path.Replace(@"\\", @"\"));
+            string relativePath = NantToVSTools.GetRelativeFileName(solutionPath, Path.GetDirectoryName(finalSolutionFilePath)).Replace(Path.DirectorySeparatorChar, '\\');
             if (isFolder && !relativePath.EndsWith(@"\"))
             {
                 relativePath += @"\";
