@@ -52,7 +52,7 @@ namespace DRASANEX.nantToVSTools
 
             List<XmlDocument> xmlDocList = LoadProjectDocuments();
 
-            XmlTextWriter writer = CreateXmlWriter(Output);
+            using XmlTextWriter writer = CreateXmlWriter(Output);
             writer.WriteAttributeString("DefaultTargets", "Build");
 
             // The steps run in a fixed order. Configurations must be collected first, because
@@ -99,7 +99,7 @@ namespace DRASANEX.nantToVSTools
         {
             try
             {
-                XmlTextWriter writer = CreateXmlWriter(Output + ".filters");
+                using XmlTextWriter writer = CreateXmlWriter(Output + ".filters");
                 Dictionary<String, bool> processedRefrences = new Dictionary<String, bool>();
 
                 writer.WriteStartElement("ItemGroup");
@@ -148,13 +148,11 @@ namespace DRASANEX.nantToVSTools
                                         }
                                     }
                                 }
-                                else
+                                else if (node.NodeType == XmlNodeType.Element)
                                 {
-                                    // For nodes that are not ItemGroups, the key uses the
-                                    // attribute object rather than its value. Its string form is
-                                    // the type name, so all non-ItemGroup nodes with the same name
-                                    // collapse to one.
-                                    string key = node.Name + ":" + node.Attributes["Include"];
+                                    // Other elements are keyed by name and Include value, so
+                                    // only repeats of the same node collapse to one.
+                                    string key = node.Name + ":" + (node.Attributes["Include"] == null ? "" : node.Attributes["Include"].Value);
 
                                     if (!processedRefrences.ContainsKey(key))
                                     {
@@ -372,7 +370,8 @@ namespace DRASANEX.nantToVSTools
                 if (customProcessedTags.ContainsKey(node.Name))
                     continue;
 
-                XmlAttribute att = node.Attributes["Label"];
+                // Comments have no attributes; WriteItem writes nothing for them.
+                XmlAttribute att = node.Attributes == null ? null : node.Attributes["Label"];
                 if (att != null && customProcessedLabels.ContainsKey(att.Value))
                     continue;
 
@@ -642,7 +641,7 @@ namespace DRASANEX.nantToVSTools
             
             if (matching_sccLocalPath)
             {
-                common_base_folder[0] = Path.GetFullPath(Normalize(globalProperties["SccLocalPath"]));
+                common_base_folder[0] = Path.GetFullPath(Normalize(Path.Combine(Path.GetDirectoryName(UriFactory.CreateUri(xmlDocList[0].BaseURI).LocalPath), globalProperties["SccLocalPath"])));
             }
 
             for (int c = 1; c < xmlDocList.Count; c++)
@@ -655,7 +654,7 @@ namespace DRASANEX.nantToVSTools
                         matching_sccLocalPath = false;
 
                     if (matching_sccLocalPath)
-                        common_base_folder[c] = Path.GetFullPath(Normalize(tempProperties["SccLocalPath"]));
+                        common_base_folder[c] = Path.GetFullPath(Normalize(Path.Combine(Path.GetDirectoryName(UriFactory.CreateUri(xmlDocList[c].BaseURI).LocalPath), tempProperties["SccLocalPath"])));
                 }
 
                 List<String> remove = new List<string>();
@@ -762,7 +761,7 @@ namespace DRASANEX.nantToVSTools
                         else if (att.Value != null && att.Value.StartsWith("$(ProjectDir)"))
                         {
                             String attVal = att.Value;
-                            attVal = attVal.Replace("$(ProjectDir)",Normalize(Path.GetDirectoryName(UriFactory.CreateUri(item.BaseURI).LocalPath)));
+                            attVal = attVal.Replace("$(ProjectDir)",Normalize(Path.GetDirectoryName(UriFactory.CreateUri(item.BaseURI).LocalPath) + Path.DirectorySeparatorChar));
                             attVal = NantToVSTools.GetRelativeFileName(attVal, Path.GetDirectoryName(Output));
                             att.Value = attVal;
                         }

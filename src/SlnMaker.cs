@@ -890,9 +890,11 @@ namespace DRASANEX.nantToVSTools
 
                                      
                                     string fname = GetProjectFileName(buildDir, "runtime", projName2, module, false, nlProjs.Item(i).Attributes["type"]);
-                                    PI = AddNewProjectInfo(fname, failOnMissing, Project.Properties["package.name"]);
-                                    if (PI != null)
+                                    // A missing module leaves PI at the last module found, so depends still apply.
+                                    ProjectInfo modulePI = AddNewProjectInfo(fname, failOnMissing, Project.Properties["package.name"]);
+                                    if (modulePI != null)
                                     {
+                                        PI = modulePI;
                                         projectCount++;
                                         // multipleProjects becomes true once a second module
                                         // project resolves; later depends are then copied onto
@@ -1515,8 +1517,8 @@ namespace DRASANEX.nantToVSTools
 
 										// When the parent element produced several module
 										// projects, the same depends are repeated for each. They
-										// are looked up by recomputed file name, so a module that
-										// was missing makes PI2 null.
+										// are looked up by recomputed file name, and a module that
+										// was missing is skipped.
 										if (multipleProjects)
 										{
 											XmlAttribute projProjModules = nlProjs.Item(i).Attributes["modules"];
@@ -1529,6 +1531,8 @@ namespace DRASANEX.nantToVSTools
 											{
 												string fileName = GetProjectFileName(projBuildDir, "runtime", projNameString3, projName6, false, nlProjs.Item(i).Attributes["type"]);
 												ProjectInfo PI2 = (ProjectInfo)ProjectInfos[NantToVSTools.Normalize(fileName)];
+												if (PI2 == null)
+													continue;
 
 												if (projModules != null)
 												{
@@ -1593,12 +1597,12 @@ namespace DRASANEX.nantToVSTools
 														if (depGroupName.StartsWith("cross"))
 														{
 															string fileName = GetProjectFileName(buildDir, "runtime", projName3, module, true, nlChildren.Item(dependIndex).Attributes["type"]);
-															AddNewDependency(PI, fileName, failOnMissing, projName3, true);
+															AddNewDependency(PI, fileName, failOnMissing2, projName3, true);
 														}
 														else
 														{
 															string fileName = GetProjectFileName(buildDir, "runtime", projName3, module, false, nlChildren.Item(dependIndex).Attributes["type"]);
-															AddNewDependency(PI, fileName, failOnMissing, projName3, true);
+															AddNewDependency(PI, fileName, failOnMissing2, projName3, true);
 														}
 													}
 												}
@@ -1614,12 +1618,12 @@ namespace DRASANEX.nantToVSTools
 														if (depGroupName.StartsWith("cross"))
 														{
 															string fileName = GetProjectFileName(buildDir, "runtime", projName3, module, true, nlChildren.Item(dependIndex).Attributes["type"]);
-															AddNewDependency(PI, fileName, failOnMissing, projName3, true);
+															AddNewDependency(PI, fileName, failOnMissing2, projName3, true);
 														}
 														else
 														{
 															string fileName = GetProjectFileName(buildDir, "runtime", projName3, module, false, nlChildren.Item(dependIndex).Attributes["type"]);
-															AddNewDependency(PI, fileName, failOnMissing, projName3, true);
+															AddNewDependency(PI, fileName, failOnMissing2, projName3, true);
 														}
 													}
 												}
@@ -2196,7 +2200,7 @@ namespace DRASANEX.nantToVSTools
 					bisFile.WriteLine(@"BIS   /tags/{0}{1}SlnMaker/SlnMaker/Package/[value={0}]", Project.Properties["package.name"], guidID);
 					bisFile.WriteLine(@"BIS   /tags/{0}{1}SlnMaker/SlnMaker/MarkerName/[value={0}]", Project.Properties["package.name"], guidID);
 					bisFile.WriteLine(@"BIS   /tags/{0}{1}SlnMaker/SlnMaker/StartTime/[value={2}]", Project.Properties["package.name"], guidID, System.DateTime.Now.ToString("M/d/yyyy hh:mm:ss.fff tt"));
-					bisFile.WriteLine(@"BIS   /tags/{0}{1}SlnMaker/SlnMaker/Config/[value={1}]", Project.Properties["package.name"], guidID, Project.Properties["config"]);
+					bisFile.WriteLine(@"BIS   /tags/{0}{1}SlnMaker/SlnMaker/Config/[value={2}]", Project.Properties["package.name"], guidID, Project.Properties["config"]);
 					bisFile.Close();
 				}
 			}
@@ -2205,7 +2209,7 @@ namespace DRASANEX.nantToVSTools
 			// .sln.
 			if (!Directory.Exists(mRootPath))
 				Directory.CreateDirectory(mRootPath);
-            StreamWriter slnOut = new StreamWriter(Output);
+            using StreamWriter slnOut = new StreamWriter(Output);
             if (Version == "7.1")
             {
                 slnOut.WriteLine("Microsoft Visual Studio Solution File, Format Version 8.00");

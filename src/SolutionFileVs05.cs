@@ -619,10 +619,9 @@ namespace DRASANEX.nantToVSTools
                 }
             }
 
-            // The writer uses StreamWriter's default encoding. It is closed only on normal exit,
-            // so an exception during writing leaves the file handle open until it is
-            // garbage-collected.
-            StreamWriter sw = new StreamWriter(finalSolutionFilePath);
+            // The writer uses StreamWriter's default encoding. It is also closed when writing
+            // throws.
+            using StreamWriter sw = new StreamWriter(finalSolutionFilePath);
             sw.WriteLine("Microsoft Visual Studio Solution File, Format Version {0}", slnVersion);
             sw.WriteLine("# Visual Studio {0}", vsVersionName);
             write(sw);

@@ -717,11 +717,10 @@ namespace DRASANEX.nantToVSTools
                     writer.WriteElementString("ProjectTypeGuids", @"{3AC096D0-A1C2-E12C-1390-A8335801FDAB};{FAE04EC0-301F-11D3-BF4B-00C04F79EFBC}");
                 }
             }
-            // This reads the raw fields, not the RootNamespace property. When no root namespace is
-            // given, the explicit "name" attribute is written, and an empty element results if
-            // that was not set either.
+            // This reads the raw field, not the RootNamespace property. When no root namespace is
+            // given, the project name is written: the "name" attribute, else the assembly name.
             if (_rootnamespace.Length == 0)
-                writer.WriteElementString("RootNamespace", _projname);
+                writer.WriteElementString("RootNamespace", ProjectName);
             else
                 writer.WriteElementString("RootNamespace", _rootnamespace);
             writer.WriteElementString("RunPostBuildEvent", _runpostbuildevent);
@@ -948,6 +947,7 @@ namespace DRASANEX.nantToVSTools
                     // reference matches the type library on disk.
                     System.Runtime.InteropServices.ComTypes.TYPELIBATTR attr = (System.Runtime.InteropServices.ComTypes.TYPELIBATTR)Marshal.PtrToStructure(libptr, typeof(System.Runtime.InteropServices.ComTypes.TYPELIBATTR));
                     Guid LIBID = attr.guid;
+                    typelib.ReleaseTLibAttr(libptr);
 
                     writer.WriteStartElement("COMReference");
                     writer.WriteAttributeString("Include", NantToVSTools.NormalizePath(Name));
@@ -1059,7 +1059,8 @@ namespace DRASANEX.nantToVSTools
                 }
             }
          
-            if (IsUnitTest())
+            // Written with the plain references only, so it appears once.
+            if (IsUnitTest() && !doCopyRefs)
             {
                 writer.WriteStartElement("Reference");
                 writer.WriteAttributeString("Include", "Microsoft.VisualStudio.QualityTools.UnitTestFramework");
@@ -1202,11 +1203,10 @@ namespace DRASANEX.nantToVSTools
 
                 sourceFilesArrayList.Add(fileName);
 
-                // Add throws on duplicate keys. Two sources that differ only by extension in the
-                // same directory, such as "a.fs" and "a.fsi", stop the build here.
-                sourceFilesHash.Add(
-                    NantToVSTools.TrimExtension(relFile),
-                    Path.GetExtension(relFile));
+                // Two sources that differ only by extension in the same directory, such as "a.fsi"
+                // and "a.fs", share one key; the later one's extension is kept.
+                sourceFilesHash[NantToVSTools.TrimExtension(relFile)] =
+                    Path.GetExtension(relFile);
             }
 
             foreach (FileItem item in _resources.FileItems)
@@ -1602,9 +1602,9 @@ namespace DRASANEX.nantToVSTools
                     }
 
                     writer.WriteStartElement("PropertyGroup");
-                    // The condition uses the whole ConfigName, so with several names separated by
-                    // spaces it matches none of the configurations written in the project file.
-                    writer.WriteAttributeString("Condition", " '$(Configuration)|$(Platform)' == '" + ConfigName + "|" + ConfigPlatform + "' ");
+                    // ConfigName may hold several names separated by spaces; the condition matches
+                    // each of the configurations written in the project file.
+                    writer.WriteAttributeString("Condition", " '$(Configuration)|$(Platform)' == '" + string.Join("|" + ConfigPlatform + "' Or '$(Configuration)|$(Platform)' == '", ConfigName.Split(' ')) + "|" + ConfigPlatform + "' ");
 
                     if (EnableUnmanagedDebugging)
                     {

@@ -11,6 +11,7 @@ namespace nantToVSTools.Tests
     {
         public const string GuidA = "3F2504E0-4F89-11D3-9A0C-0305E82C330A";
         public const string GuidB = "3F2504E0-4F89-11D3-9A0C-0305E82C330B";
+        public const string GuidC = "3F2504E0-4F89-11D3-9A0C-0305E82C330C";
         public const string Packages = "<property name='package.name' value='app'/>" +
             "<property name='package.pkgA.builddir' value='pkgA'/><property name='package.pkgB.builddir' value='pkgB'/>";
 
@@ -45,16 +46,18 @@ namespace nantToVSTools.Tests
         {
             using (Sandbox box = new Sandbox())
             {
+                box.Write("src/A.fsi", "module A");
                 box.Write("src/A.fs", "module A");
                 box.Write("src/B.fs", "module B");
                 box.Write("lib/Other.dll", "");
                 box.Run("<property name='package.name' value='app'/><property name='config' value='Debug'/>" +
                     "<nanttofsproj output='out/bin/App.exe' target='exe' projroot='out' debug='true' define='ONE;TWO'>" +
-                    "<sources basedir='src'><includes name='*.fs'/></sources>" +
+                    "<sources basedir='src'><includes name='*.fsi'/><includes name='*.fs'/></sources>" +
                     "<references><includes name='lib/Other.dll'/></references>" +
                     "<projectreferences><option name='Lib pkgB' value='../pkgB/Lib.fsproj'/></projectreferences></nanttofsproj>");
 
                 string fsproj = box.Read("out/App.fsproj");
+                Assert.Contains("<Compile Include=\"" + Path.Combine(box.Dir, "src", "A.fsi") + "\">", fsproj);
                 Assert.Contains("<Compile Include=\"" + Path.Combine(box.Dir, "src", "A.fs") + "\">", fsproj);
                 Assert.Contains("<Compile Include=\"" + Path.Combine(box.Dir, "src", "B.fs") + "\">", fsproj);
                 Assert.Contains("<Reference Include=\"Other\">\n      <Name>Other</Name>\n      <HintPath>" + Path.Combine(box.Dir, "lib", "Other.dll") + "</HintPath>", fsproj);
@@ -70,6 +73,8 @@ namespace nantToVSTools.Tests
             using (Sandbox box = new Sandbox())
             {
                 box.WriteVcxproj("debug/lib.vcxproj", "Debug|Win32", "..\\src\\a.cpp");
+                foreach (string file in new string[] { "debug/lib.vcxproj", "debug/lib.vcxproj.filters" })
+                    box.Write(file, box.Read(file).Replace("<ItemGroup", "<!-- Debug only --><ItemGroup"));
                 box.WriteVcxproj("release/lib.vcxproj", "Release|Win32", "..\\src\\a.cpp", "..\\src\\b.cpp");
                 box.Run("<property name='package.builddir' value='out'/>" +
                     "<mergemyvcproj_msbuild><inputs><includes name='*/lib.vcxproj'/></inputs></mergemyvcproj_msbuild>");

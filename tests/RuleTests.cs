@@ -40,6 +40,15 @@ namespace nantToVSTools.Tests
                 string sln = box.Read("all.sln");
                 Assert.Contains("= \"pkgA\", \"pkgA\\pkgA.vcproj\", \"{" + JobTests.GuidA + "}\"\nEndProject\n", sln);
                 Assert.DoesNotContain("pkgB", sln);
+
+                // A missing module gets no depends; a missing buildmodules dependency follows its own failonmissing.
+                box.Write("pkgA/m1.vcproj", Sandbox.Vcproj(JobTests.GuidC, "Debug|Win32"));
+                box.Run(JobTests.Packages + "<property name='package.pkgC.builddir' value='pkgC'/><property name='package.pkgC.runtime.buildmodules' value='c1'/>" +
+                    "<slnmaker output='modules.sln'><project name='pkgA' modules='pkgA m2 m1 m3' failonmissing='false'><depends name='pkgB' type='csproj'/></project>" +
+                    "<project name='pkgB' type='csproj'><depends name='pkgC' failonmissing='false'/></project></slnmaker>");
+                sln = box.Read("modules.sln");
+                Assert.Contains("= \"m1\", \"pkgA\\m1.vcproj\", \"{" + JobTests.GuidC + "}\"\n\tProjectSection(ProjectDependencies) = postProject\n\t\t{" + JobTests.GuidB + "} = {" + JobTests.GuidB + "}\n", sln);
+                Assert.Contains("= \"pkgB\", \"pkgB\\pkgB\\pkgB.csproj\", \"{" + JobTests.GuidB + "}\"\nEndProject\n", sln);
             }
         }
 
