@@ -762,7 +762,7 @@ namespace DRASANEX.nantToVSTools
                 XmlAttribute projType = nlProjs.Item(i).Attributes["type"];
 
                 string projNameString = string.Empty;
-				string projNameString2 = string.Empty;
+				string parentProjNameString = string.Empty;
 				string groupNameString = string.Empty;
 				string buildDir = string.Empty;
 
@@ -785,7 +785,7 @@ namespace DRASANEX.nantToVSTools
                             if (projGroup == null)
                             {
                                 projNameString = Project.Properties["package.name"];
-								projNameString2 = projNameString;
+								parentProjNameString = projNameString;
 							}
                             else
                                 throw new BuildException("ERROR: Cannot specify 'modules' and 'group' attributes for the same <project> XML element.");
@@ -818,7 +818,7 @@ namespace DRASANEX.nantToVSTools
                     if (projGroup == null)
 					{
                         projNameString = projName.InnerText;
-						projNameString2 = projNameString; 
+						parentProjNameString = projNameString; 
 					}
                     else
                         throw new BuildException("ERROR: Cannot specify 'name' and 'group' attributes for the same <project> XML element.");
@@ -863,16 +863,15 @@ namespace DRASANEX.nantToVSTools
 
 						firstProjectName = projNames[0];
                         // Loop over the list of project names specifed in the project block.
-						foreach (string projName5 in projNames)
+						foreach (string projectName in projNames)
                         {
-							string projName2 = projName5;
-							if (projName2 == string.Empty)
+							if (projectName == string.Empty)
 								continue;
 
 							// This throws if package.<name>.builddir is undefined, so every listed
 							// project must have been declared.
-							buildDir = GetBuilddirForProject(projName2);
-							projBuildDir = GetBuilddirForProject(projName2);
+							buildDir = GetBuilddirForProject(projectName);
+							projBuildDir = GetBuilddirForProject(projectName);
 
                             if (projModules != null)
                             {
@@ -889,7 +888,7 @@ namespace DRASANEX.nantToVSTools
 										continue;
 
                                      
-                                    string fname = GetProjectFileName(buildDir, "runtime", projName2, module, false, nlProjs.Item(i).Attributes["type"]);
+                                    string fname = GetProjectFileName(buildDir, "runtime", projectName, module, false, nlProjs.Item(i).Attributes["type"]);
                                     // A missing module leaves PI at the last module found, so depends still apply.
                                     ProjectInfo modulePI = AddNewProjectInfo(fname, failOnMissing, Project.Properties["package.name"]);
                                     if (modulePI != null)
@@ -905,7 +904,7 @@ namespace DRASANEX.nantToVSTools
                             }
                             else
                             {
-                                string fname = GetProjectFileName(buildDir, "runtime", projName2, projName2, false, nlProjs.Item(i).Attributes["type"]);
+                                string fname = GetProjectFileName(buildDir, "runtime", projectName, projectName, false, nlProjs.Item(i).Attributes["type"]);
                                 PI = AddNewProjectInfo(fname, failOnMissing, Project.Properties["package.name"]);
                             }
 						} // foreach projName
@@ -990,42 +989,42 @@ namespace DRASANEX.nantToVSTools
 								vsprojTypeString = string.Format("package.{0}.{1}.{2}.vsprojtype", Project.Properties["package.name"], groupNameString, module);
 							}
 
-							string assemblyName = "";
-							string unsafeAssembly = "";
+							string compilerBuildModulesSuffix = "";
+							string buildModulesSuffix = "";
                             string programArch = Project.Properties["config-system"];
 							string compilerName = Project.Properties["cc"];
 
 							// This is the 'base' buildtype - which is the name of the buildtype
 							// XML element that declares all the compiler options - thus the name
 							// of the build generator.
-                            string csproj_buildType = Project.Properties[vcprojTypeString];
+                            string moduleBuildType = Project.Properties[vcprojTypeString];
 							string buildtype_base = Project.Properties["build.buildtype.base"];
 
                             // Library and Program are renamed to the option-set names used for the
                             // lookups below.
-                            if (csproj_buildType == "Library")
-                                csproj_buildType = "StdLibrary";
-                            else if (csproj_buildType == "Program")
-                                csproj_buildType = "StdProgram";
+                            if (moduleBuildType == "Library")
+                                moduleBuildType = "StdLibrary";
+                            else if (moduleBuildType == "Program")
+                                moduleBuildType = "StdProgram";
 
 							// Base the type of list-o-files the project has
 							// by what CC the build is being produced by.
-                            if (programArch == "ps3" && Project.NamedOptionSets.Contains(csproj_buildType))
+                            if (programArch == "ps3" && Project.NamedOptionSets.Contains(moduleBuildType))
                             {
-                                if (Project.NamedOptionSets[csproj_buildType].Options.Contains("cc"))
-                                    compilerName = Project.NamedOptionSets[csproj_buildType].Options["cc"];
+                                if (Project.NamedOptionSets[moduleBuildType].Options.Contains("cc"))
+                                    compilerName = Project.NamedOptionSets[moduleBuildType].Options["cc"];
 
                                 // This assumes a ps3spu option set exists; a missing set throws.
-                                string spuCompilerNane = Project.NamedOptionSets["ps3spu"].Options["cc"];
-                                if (compilerName.Equals(spuCompilerNane))
+                                string spuCompilerName = Project.NamedOptionSets["ps3spu"].Options["cc"];
+                                if (compilerName.Equals(spuCompilerName))
                                 {
-                                    unsafeAssembly = ".spu";
-                                    assemblyName = "";
+                                    buildModulesSuffix = ".spu";
+                                    compilerBuildModulesSuffix = "";
                                 }
                                 else
                                 {
-                                    assemblyName = ".spu";
-                                    unsafeAssembly = "";
+                                    compilerBuildModulesSuffix = ".spu";
+                                    buildModulesSuffix = "";
                                 }
                             }
 
@@ -1049,11 +1048,11 @@ namespace DRASANEX.nantToVSTools
                                 }
                                 else
                                 {
-                                    if (IsCSharp(csproj_buildType))
+                                    if (IsCSharp(moduleBuildType))
                                     {
                                         filename = CsprojExt;
                                     }
-                                    else if (IsFSharp(csproj_buildType))
+                                    else if (IsFSharp(moduleBuildType))
                                     {
                                         filename = FsprojExt;
                                     }
@@ -1096,7 +1095,7 @@ namespace DRASANEX.nantToVSTools
 							PI = AddNewProjectInfo(filename, failOnMissing, Project.Properties["package.name"]);
 							if (PI != null)
 							{
-								PI.IsEASharp = IsEASharp(csproj_buildType);
+								PI.IsEASharp = IsEASharp(moduleBuildType);
 								PI.IsWinRTProgram = IsWinRTProgram(buildtype_base);
 
 								PI.IsCSharpUnitTest = IsCSharpUnitTest(groupNameString, module);
@@ -1184,14 +1183,14 @@ namespace DRASANEX.nantToVSTools
                                         // the dependency package's own runtime buildmodules list.
                                         if (buildModuleList == "")
                                         {
-                                            linkPropString = string.Format("package.{0}.runtime.buildmodules{1}", dep, unsafeAssembly);
-                                            compilerLinkPropString = string.Format("package.{0}.runtime.buildmodules{1}", dep, assemblyName);
+                                            linkPropString = string.Format("package.{0}.runtime.buildmodules{1}", dep, buildModulesSuffix);
+                                            compilerLinkPropString = string.Format("package.{0}.runtime.buildmodules{1}", dep, compilerBuildModulesSuffix);
                                         }
                                     }
                                     else
                                     {
-                                        linkPropString = string.Format("package.{0}.runtime.buildmodules{1}", dep, unsafeAssembly);
-                                        compilerLinkPropString = string.Format("package.{0}.runtime.buildmodules{1}", dep, assemblyName);
+                                        linkPropString = string.Format("package.{0}.runtime.buildmodules{1}", dep, buildModulesSuffix);
+                                        compilerLinkPropString = string.Format("package.{0}.runtime.buildmodules{1}", dep, compilerBuildModulesSuffix);
                                     }
 
                                     if (Project.Properties.Contains(dependsPropString))
@@ -1199,14 +1198,14 @@ namespace DRASANEX.nantToVSTools
                                         string buildModuleList = NantToVSTools.TrimBlanks(Project.Properties[dependsPropString]);
                                         if (buildModuleList == "")
                                         {
-                                            dependsPropString = string.Format("package.{0}.runtime.buildmodules{2}.{1}", dep, Project.Properties["config-system"], unsafeAssembly);
-                                            compilerDependPropString = string.Format("package.{0}.runtime.buildmodules{2}.{1}", dep, Project.Properties["config-system"], assemblyName);
+                                            dependsPropString = string.Format("package.{0}.runtime.buildmodules{2}.{1}", dep, Project.Properties["config-system"], buildModulesSuffix);
+                                            compilerDependPropString = string.Format("package.{0}.runtime.buildmodules{2}.{1}", dep, Project.Properties["config-system"], compilerBuildModulesSuffix);
                                         }
                                     }
                                     else
                                     {
-                                        dependsPropString = string.Format("package.{0}.runtime.buildmodules{2}.{1}", dep, Project.Properties["config-system"], unsafeAssembly);
-                                        compilerDependPropString = string.Format("package.{0}.runtime.buildmodules{2}.{1}", dep, Project.Properties["config-system"], assemblyName);
+                                        dependsPropString = string.Format("package.{0}.runtime.buildmodules{2}.{1}", dep, Project.Properties["config-system"], buildModulesSuffix);
+                                        compilerDependPropString = string.Format("package.{0}.runtime.buildmodules{2}.{1}", dep, Project.Properties["config-system"], compilerBuildModulesSuffix);
                                     }
                                     if (Project.Properties.Contains(linkPropString) || Project.Properties.Contains(dependsPropString))
                                     {
@@ -1216,10 +1215,10 @@ namespace DRASANEX.nantToVSTools
                                         // the compiled assemblies for the target platform should be loaded in 
                                         // the process thru the linker or other mechanism
                                         // the compile dependent assemblies need only be available to the compiler ('using(...)' to find the .dll)
-                                        // The unsafeAssembly determines the spu module or the non-spu based on the target cpu architecture ps3 or not
+                                        // The buildModulesSuffix determines the spu module or the non-spu based on the target cpu architecture ps3 or not
                                         if (Project.Properties.Contains(linkPropString))
                                         {
-											string tokens = (string)Project.Properties[linkPropString];
+											string tokens = Project.Properties[linkPropString];
 
                                             string onlyToCorrectLinkModules = "";
 
@@ -1232,7 +1231,7 @@ namespace DRASANEX.nantToVSTools
 
 												if (Project.Properties.Contains(compilerLinkPropString))
 												{
-													tSplitList = ((string)Project.Properties[compilerLinkPropString]);
+													tSplitList = Project.Properties[compilerLinkPropString];
 												}
 
 												foreach (string moduleString in NantToVSTools.TrimAndSplit(tokens))
@@ -1290,7 +1289,7 @@ namespace DRASANEX.nantToVSTools
 
                                         if (Project.Properties.Contains(dependsPropString))
                                         {
-											string tokens = (string)Project.Properties[dependsPropString];
+											string tokens = Project.Properties[dependsPropString];
 
                                             // VS needs to know about source files that should be compiled by the SPU Compiler for a PS3 project
                                             if (Project.Properties["config-system"] == "ps3" && dependsPropString.IndexOf(".spu.") == -1)
@@ -1301,7 +1300,7 @@ namespace DRASANEX.nantToVSTools
 
                                                 if (Project.Properties.Contains(compilerDependPropString))
                                                 {
-                                                    tSplitList = ((string)Project.Properties[compilerDependPropString]);
+                                                    tSplitList = Project.Properties[compilerDependPropString];
                                                 }
 
                                                 // Unlike the link path, modules filtered out here
@@ -1487,7 +1486,7 @@ namespace DRASANEX.nantToVSTools
 
 							if (GetConditionAttribute(nlChildren.Item(dependIndex), "depends"))
 							{
-								bool failOnMissing2 = GetFailOnMissingAttribute(nlChildren.Item(dependIndex), "depends");
+								bool depFailOnMissing = GetFailOnMissingAttribute(nlChildren.Item(dependIndex), "depends");
 								if (projNameString != string.Empty)
 								{
 									string projType2 = GetProjectType(nlChildren.Item(dependIndex).Attributes["type"]);
@@ -1508,12 +1507,12 @@ namespace DRASANEX.nantToVSTools
 									}
 
 									// Loop over the list of project names specifed in the project block.
-									foreach (string projName3 in projNames)
+									foreach (string depProjectName in projNames)
 									{
-										if (projName3 == string.Empty)
+										if (depProjectName == string.Empty)
 											continue;
 
-										buildDir = GetBuilddirForProject(projName3);
+										buildDir = GetBuilddirForProject(depProjectName);
 
 										// When the parent element produced several module
 										// projects, the same depends are repeated for each. They
@@ -1523,15 +1522,13 @@ namespace DRASANEX.nantToVSTools
 										{
 											XmlAttribute projProjModules = nlProjs.Item(i).Attributes["modules"];
 											// we adding a dependsTag to a project where the project tag has more than one name in it, i.e. we don't know which project the depends goes to - so....just repeat it for all
-											string projNameString3 = projNameString2;
+											string[] parentModules = NantToVSTools.TrimAndSplit(Project.ExpandProperties(projProjModules.InnerText));
 
-											string[] projNames2 = NantToVSTools.TrimAndSplit(Project.ExpandProperties(projProjModules.InnerText));
-
-											foreach (string projName6 in projNames2)
+											foreach (string parentModule in parentModules)
 											{
-												string fileName = GetProjectFileName(projBuildDir, "runtime", projNameString3, projName6, false, nlProjs.Item(i).Attributes["type"]);
-												ProjectInfo PI2 = (ProjectInfo)ProjectInfos[NantToVSTools.Normalize(fileName)];
-												if (PI2 == null)
+												string fileName = GetProjectFileName(projBuildDir, "runtime", parentProjNameString, parentModule, false, nlProjs.Item(i).Attributes["type"]);
+												ProjectInfo parentModulePI = (ProjectInfo)ProjectInfos[NantToVSTools.Normalize(fileName)];
+												if (parentModulePI == null)
 													continue;
 
 												if (projModules != null)
@@ -1543,16 +1540,16 @@ namespace DRASANEX.nantToVSTools
 														if (module == string.Empty)
 															continue;
 
-														string fileName2 = GetProjectFileName(buildDir, "runtime", projName3, module, false, nlChildren.Item(dependIndex).Attributes["type"]);
-														AddNewDependency(PI2, fileName2, failOnMissing2, projName3, true);
+														string depFileName = GetProjectFileName(buildDir, "runtime", depProjectName, module, false, nlChildren.Item(dependIndex).Attributes["type"]);
+														AddNewDependency(parentModulePI, depFileName, depFailOnMissing, depProjectName, true);
 													}
 												}
 												else
 												{
-													string fileName2 = GetProjectFileName(buildDir, "runtime", projName3, projName3, false, nlChildren.Item(dependIndex).Attributes["type"]);
-													AddNewDependency(PI2, fileName2, failOnMissing2, projName3, true);
+													string depFileName = GetProjectFileName(buildDir, "runtime", depProjectName, depProjectName, false, nlChildren.Item(dependIndex).Attributes["type"]);
+													AddNewDependency(parentModulePI, depFileName, depFailOnMissing, depProjectName, true);
 												}
-											} // foreach projName6
+											} // foreach parentModule
 										}
 										else
 										{
@@ -1560,8 +1557,8 @@ namespace DRASANEX.nantToVSTools
 											// come from package.<dep>.runtime.buildmodules and its
 											// config-system variant. A cross- singleProjModules
 											// selects cross- files.
-											string depsPropString2 = string.Format("package.{0}.{1}.{2}", projName3, groupNameString == string.Empty ? "runtime" : groupNameString, "buildmodules");
-											string compilerDepsPropString = string.Format("package.{0}.{1}.{2}.{3}", projName3, groupNameString == string.Empty ? "runtime" : groupNameString, "buildmodules", Project.Properties["config-system"]);
+											string depsPropString2 = string.Format("package.{0}.{1}.{2}", depProjectName, groupNameString == string.Empty ? "runtime" : groupNameString, "buildmodules");
+											string compilerDepsPropString = string.Format("package.{0}.{1}.{2}.{3}", depProjectName, groupNameString == string.Empty ? "runtime" : groupNameString, "buildmodules", Project.Properties["config-system"]);
 
 											// explicit modules tag overrides everything
 											if (projModules != null)
@@ -1570,8 +1567,8 @@ namespace DRASANEX.nantToVSTools
 
 												foreach (string module in buildModules)
 												{
-													string fileName = GetProjectFileName(buildDir, "runtime", projName3, module, false, nlChildren.Item(dependIndex).Attributes["type"]);
-													AddNewDependency(PI, fileName, failOnMissing2, projName3, true);
+													string fileName = GetProjectFileName(buildDir, "runtime", depProjectName, module, false, nlChildren.Item(dependIndex).Attributes["type"]);
+													AddNewDependency(PI, fileName, depFailOnMissing, depProjectName, true);
 												}
 											}
 
@@ -1596,13 +1593,13 @@ namespace DRASANEX.nantToVSTools
 													{
 														if (depGroupName.StartsWith("cross"))
 														{
-															string fileName = GetProjectFileName(buildDir, "runtime", projName3, module, true, nlChildren.Item(dependIndex).Attributes["type"]);
-															AddNewDependency(PI, fileName, failOnMissing2, projName3, true);
+															string fileName = GetProjectFileName(buildDir, "runtime", depProjectName, module, true, nlChildren.Item(dependIndex).Attributes["type"]);
+															AddNewDependency(PI, fileName, depFailOnMissing, depProjectName, true);
 														}
 														else
 														{
-															string fileName = GetProjectFileName(buildDir, "runtime", projName3, module, false, nlChildren.Item(dependIndex).Attributes["type"]);
-															AddNewDependency(PI, fileName, failOnMissing2, projName3, true);
+															string fileName = GetProjectFileName(buildDir, "runtime", depProjectName, module, false, nlChildren.Item(dependIndex).Attributes["type"]);
+															AddNewDependency(PI, fileName, depFailOnMissing, depProjectName, true);
 														}
 													}
 												}
@@ -1617,13 +1614,13 @@ namespace DRASANEX.nantToVSTools
 													{
 														if (depGroupName.StartsWith("cross"))
 														{
-															string fileName = GetProjectFileName(buildDir, "runtime", projName3, module, true, nlChildren.Item(dependIndex).Attributes["type"]);
-															AddNewDependency(PI, fileName, failOnMissing2, projName3, true);
+															string fileName = GetProjectFileName(buildDir, "runtime", depProjectName, module, true, nlChildren.Item(dependIndex).Attributes["type"]);
+															AddNewDependency(PI, fileName, depFailOnMissing, depProjectName, true);
 														}
 														else
 														{
-															string fileName = GetProjectFileName(buildDir, "runtime", projName3, module, false, nlChildren.Item(dependIndex).Attributes["type"]);
-															AddNewDependency(PI, fileName, failOnMissing2, projName3, true);
+															string fileName = GetProjectFileName(buildDir, "runtime", depProjectName, module, false, nlChildren.Item(dependIndex).Attributes["type"]);
+															AddNewDependency(PI, fileName, depFailOnMissing, depProjectName, true);
 														}
 													}
 												}
@@ -1631,8 +1628,8 @@ namespace DRASANEX.nantToVSTools
 											// If no builddependencies is defined at all - link in just the package level
 											else
 											{
-												string fileName = GetProjectFileName(buildDir, "runtime", projName3, projName3, false, nlChildren.Item(dependIndex).Attributes["type"]);
-												AddNewDependency(PI, fileName, failOnMissing2, projName3, true);
+												string fileName = GetProjectFileName(buildDir, "runtime", depProjectName, depProjectName, false, nlChildren.Item(dependIndex).Attributes["type"]);
+												AddNewDependency(PI, fileName, depFailOnMissing, depProjectName, true);
 											}
 										} // else single project
 									} // foreach projectNames
@@ -1640,7 +1637,7 @@ namespace DRASANEX.nantToVSTools
 								else // No projNameString, so add deps for pri.
 								{
 									string fileName = Project.ExpandProperties(projPath.InnerText);
-									AddNewDependency(PI, fileName, failOnMissing2, "", true);
+									AddNewDependency(PI, fileName, depFailOnMissing, "", true);
 								}
 							} // GetConditionAttribute()
 						} // end for loop over dependent projects
@@ -1828,10 +1825,8 @@ namespace DRASANEX.nantToVSTools
 		{
             fileName = NantToVSTools.Normalize(fileName);
 
-			string projectName = depProjectName;
-
 			// Check that the dependency project exists
-			string dependentRelativePath = NantToVSTools.Normalize(fileName);;
+			string dependentFilename = NantToVSTools.Normalize(fileName);
 
             // This icky code is to make this work while master users, and incorporates RenneZa since it can't handle
             // master-use properties in slnmaker.  This code should work for any secondary or master user because
@@ -1843,14 +1838,14 @@ namespace DRASANEX.nantToVSTools
                 {
                     string justfname = Path.GetFileNameWithoutExtension(fileName);
                     string filepath = Path.GetDirectoryName(fileName);
-                    dependentRelativePath = Path.Combine(filepath, justfname + "-tools" + ext);
+                    dependentFilename = Path.Combine(filepath, justfname + "-tools" + ext);
                 }
             }
 
-			if (!File.Exists(dependentRelativePath))
+			if (!File.Exists(dependentFilename))
 			{
 				if (failOnMissing)
-					throw new BuildException("CSPROJ/VCPROJ file referenced in <slnmaker> by " + pi.FileName + " is missing: " + dependentRelativePath + ";  project:" + depProjectName);
+					throw new BuildException("CSPROJ/VCPROJ file referenced in <slnmaker> by " + pi.FileName + " is missing: " + dependentFilename + ";  project:" + depProjectName);
 				return;
 			}
 
@@ -1901,7 +1896,7 @@ namespace DRASANEX.nantToVSTools
 			}
 			// AddNewProjectInfo re-checks existence with the same failOnMissing. The edge at the
 			// end is still added when it returns null, because dependentPI.FileName is known.
-			ProjectInfo newpi = AddNewProjectInfo(fileName, failOnMissing, projectName);
+			ProjectInfo newpi = AddNewProjectInfo(fileName, failOnMissing, depProjectName);
 			if ((newpi != null) && Project.Properties.Contains(String.Format("package.{0}.easharp", depProjectName)))
 			{
 				string EASharpValue = Project.Properties[String.Format("package.{0}.easharp", depProjectName)];
@@ -2298,9 +2293,7 @@ namespace DRASANEX.nantToVSTools
 						slnOut.WriteLine("\tProjectSection(SolutionItems) = postProject");
 						foreach (string file in folderPath.files)
 						{
-							string projRelativePath = file;
-
-							slnOut.WriteLine("\t\t{0} = {0}", projRelativePath);
+							slnOut.WriteLine("\t\t{0} = {0}", file);
 						}
 						slnOut.WriteLine("\tEndProjectSection");
 					}
@@ -2479,7 +2472,7 @@ namespace DRASANEX.nantToVSTools
 			if (mMatchConfig != null)
 			{
 				string message = "{0} The 'matchconfig' attribute is deprecated and will be removed in a future release.";
-				Log.WriteLine(message, new object[] { LogPrefix } );
+				Log.WriteLine(message, LogPrefix);
 			}
 
 			// For every project and every solution configuration, a mapping is tried in this
@@ -2572,13 +2565,13 @@ namespace DRASANEX.nantToVSTools
 								// There could be a "|<10>" extension on the end of the .ToString().  We need to throw it away, along
 								// with the generated name "Release" as in this XML:
 								// <config bestmatch="Release|XXXX">Xbox</config>
-								string armToolsCfg = configNoSystem.Substring(de.Key.ToString().Length);
+								string bestMatchConfig = configNoSystem.Substring(de.Key.ToString().Length);
 
-								armToolsCfg = de.Value.ToString() + armToolsCfg;
+								bestMatchConfig = de.Value.ToString() + bestMatchConfig;
 
 								foreach (string cfg in projConfigs.Keys)
 								{
-									if (cfg.ToString().StartsWith(armToolsCfg +"|") )
+									if (cfg.StartsWith(bestMatchConfig +"|") )
 									{
                                         if (Version == "7.1")
                                         {
@@ -2601,14 +2594,14 @@ namespace DRASANEX.nantToVSTools
 					if (slnProjConfig == "")
 					{
 						// Try to do an 'architecture' match.
-						string configUp = config.ToLower();
+						string configLower = config.ToLower();
 
 						// Only desktop-style platform suffixes get the name-only match. A console
 						// config is never paired with a desktop project config just because their
 						// names before '|' agree.
-						if (configUp.EndsWith("win32") || configUp.EndsWith(".net") || configUp.EndsWith("anycpu") || configUp.EndsWith("x64"))
+						if (configLower.EndsWith("win32") || configLower.EndsWith(".net") || configLower.EndsWith("anycpu") || configLower.EndsWith("x64"))
 						{
-							configUp = configUp.Split('|')[0];
+							configLower = configLower.Split('|')[0];
 							string projConfigNoSystem = null;
 
 							// The loop does not stop at the first hit, so if several project
@@ -2617,7 +2610,7 @@ namespace DRASANEX.nantToVSTools
 							foreach (string projConfig in projConfigs.Keys)
 							{
 								projConfigNoSystem = projConfig.Split('|')[0].ToLower();
-								if (configUp.Equals(projConfigNoSystem))
+								if (configLower.Equals(projConfigNoSystem))
 								{
 									slnProjConfig = projConfig;
 								}
