@@ -147,7 +147,7 @@ namespace DRASANEX.nantToVSTools
         private void WriteProjectConfigList(StreamWriter sw)
         {
             sw.WriteLine("\tGlobalSection(ProjectConfigurationPlatforms) = postSolution");
-            System.Collections.Hashtable writtenConfig = new System.Collections.Hashtable();
+            Hashtable writtenConfig = new Hashtable();
             foreach (string key in this.sortedProjConfigListKeys)
             {
                 if (!writtenConfig.Contains(key))
@@ -159,7 +159,6 @@ namespace DRASANEX.nantToVSTools
                     if (match.Success)
                     {
                         projGuid = match.Groups[1].ToString();
-                        string slnBuildConfig = match.Groups[2].ToString();
                     }
                     else
                     {
@@ -263,16 +262,16 @@ namespace DRASANEX.nantToVSTools
                         }
                         else if (projSection.missedParentActiveBuildableConfigs.IndexOf("|" + slnConfigKey + "|") != -1)
                         {
-                            sw.WriteLine("\t\t{0}.ActiveCfg = {1}", "{" + projGuid + "}." + slnConfigKey, (string)projSection.activeBuildableConfigs[slnConfigKey]);
+                            sw.WriteLine("\t\t{0}.ActiveCfg = {1}", "{" + projGuid + "}." + slnConfigKey, projSection.activeBuildableConfigs[slnConfigKey]);
                         }
                         else
                         {
                             string thisKey = "{" + projGuid + "}." + slnConfigKey;
-                            sw.WriteLine("\t\t{0}.ActiveCfg = {1}", thisKey, (string)projSection.activeBuildableConfigs[slnConfigKey]);
-                            sw.WriteLine("\t\t{0}.Build.0 = {1}", thisKey, (string)projSection.activeBuildableConfigs[slnConfigKey]);
+                            sw.WriteLine("\t\t{0}.ActiveCfg = {1}", thisKey, projSection.activeBuildableConfigs[slnConfigKey]);
+                            sw.WriteLine("\t\t{0}.Build.0 = {1}", thisKey, projSection.activeBuildableConfigs[slnConfigKey]);
                             if (ASolutionFile.projConfigListDeployable.Contains(thisKey))
                             {
-                                sw.WriteLine("\t\t{0}.Deploy.0 = {1}", thisKey, (string)projSection.activeBuildableConfigs[slnConfigKey]);
+                                sw.WriteLine("\t\t{0}.Deploy.0 = {1}", thisKey, projSection.activeBuildableConfigs[slnConfigKey]);
                             }
                         }
 
@@ -475,7 +474,7 @@ namespace DRASANEX.nantToVSTools
                             && fileExtension.Equals(".vsmdi"))
                     {
                         fileName = Path.ChangeExtension(solutionName, "vsmdi");
-                        sw.WriteLine("\t\tCategoryFile = " + fileName + "");
+                        sw.WriteLine("\t\tCategoryFile = " + fileName);
                         break;
                     }
                 }
@@ -844,10 +843,6 @@ namespace DRASANEX.nantToVSTools
             Match sccSection = Regex.Match(fileString, @"GlobalSection\(SourceCodeControl\)\s*=\s*preSolution[\s|\n|\t|\r\n]*(([^\n=]*\s*=\s*[^\n=]*[\s|\n|\t|\r\n]*)*)[\s|\n|\t|\r\n]*EndGlobalSection");
             if (sccSection.Success)
             {
-                string sccBlock = sccSection.Groups[1].ToString().Trim();
-                // sccBlock is not used afterwards. The settings are matched against the original
-                // group text.
-                sccBlock = Regex.Replace(sccBlock, @"SccNumberOfProjects\s*=\s*[^\n]*", "");
                 MatchCollection sccSettings = Regex.Matches(sccSection.Groups[1].ToString().Trim(), @"SccProjectUniqueName\d+\s*=\s*([^\n=]*)[\s|\n|\t|\r\n]*SccProjectName\d+\s*=\s*([^\n=]*)[\s|\n|\t|\r\n]*SccLocalPath\d+\s*=\s*([^\n=]*)[\s|\n|\t|\r\n]*SccProvider\d+\s*=\s*([^\n=]*)[\s|\n|\t|\r\n]*(CanCheckoutShared\s*=\s*([^\n=]*)[\s|\n|\t|\r\n]*)?SccProjectFilePathRelativizedFromConnection\d+\s*=\s*([^\n=]*)[\s|\n|\t|\r\n]*");
                 for (int sccSetCt = 0; sccSetCt < sccSettings.Count; ++sccSetCt)
                 {
@@ -1063,7 +1058,7 @@ namespace DRASANEX.nantToVSTools
                 }
                 else//bad solution file path
                 {
-                    string exceptionText = string.Format("ERROR: Solution file path is null!");
+                    string exceptionText = "ERROR: Solution file path is null!";
                     throw new NAnt.Core.BuildException(exceptionText);
                 }
             }
