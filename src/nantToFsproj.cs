@@ -679,7 +679,7 @@ namespace DRASANEX.nantToVSTools
 
         protected void WriteSettings_MSBuild(
             XmlTextWriter writer,
-            string _fsprojPath)
+            string fsprojPath)
         {
             writer.WriteStartElement("PropertyGroup");
             writer.WriteElementString("ProductVersion", NantToVSTools.GetVisualStudioProductVersion(Version));
@@ -737,7 +737,7 @@ namespace DRASANEX.nantToVSTools
                 {
                     prefix = (string)_commonRootsHash[projectDrive];
                 }
-                NantToVSTools.WritePerforceSettings(writer, ProjectRoot, prefix, _fsprojPath, Version);
+                NantToVSTools.WritePerforceSettings(writer, ProjectRoot, prefix, fsprojPath, Version);
             }
 
             writer.WriteEndElement();
@@ -945,7 +945,7 @@ namespace DRASANEX.nantToVSTools
 
                     // Version numbers and LCID come from the library attributes, so the COM
                     // reference matches the type library on disk.
-                    System.Runtime.InteropServices.ComTypes.TYPELIBATTR attr = (System.Runtime.InteropServices.ComTypes.TYPELIBATTR)Marshal.PtrToStructure(libptr, typeof(System.Runtime.InteropServices.ComTypes.TYPELIBATTR));
+                    TYPELIBATTR attr = (TYPELIBATTR)Marshal.PtrToStructure(libptr, typeof(TYPELIBATTR));
                     Guid LIBID = attr.guid;
                     typelib.ReleaseTLibAttr(libptr);
 
@@ -1034,12 +1034,10 @@ namespace DRASANEX.nantToVSTools
 
             foreach (DictionaryEntry entry in ProjectReferences.Options)
             {
-                Match pkg;
                 // A project reference key has the form "<assembly> <package>". Only the package
                 // part is collected here, to find out which packages' build modules are already
                 // referenced as projects.
-                pkg = Regex.Match(entry.Key.ToString(), @"(.+) (.+)");
-                string relAssemblyName = pkg.Groups[1].ToString();
+                Match pkg = Regex.Match(entry.Key.ToString(), @"(.+) (.+)");
                 string pkgName = pkg.Groups[2].ToString();
                 if (!projArray.Contains(pkgName))
                 {
@@ -1049,9 +1047,7 @@ namespace DRASANEX.nantToVSTools
 
             foreach (DictionaryEntry entry in CopyLocalProjectReferences.Options)
             {
-                Match pkg;
-                pkg = Regex.Match(entry.Key.ToString(), @"(.+) (.+)");
-                string relAssemblyName = pkg.Groups[1].ToString();
+                Match pkg = Regex.Match(entry.Key.ToString(), @"(.+) (.+)");
                 string pkgName = pkg.Groups[2].ToString();
                 if (!projArray.Contains(pkgName))
                 {
@@ -1145,10 +1141,9 @@ namespace DRASANEX.nantToVSTools
                 string relAssemblyName = (string)entry.Key;
                 string pkgName = "";
 
-                Match pkg;
                 // Keys without a space have no package part. pkgName then stays empty and the
                 // whole key is used as the assembly name.
-                pkg = Regex.Match(relAssemblyName, @"(.+) (.+)");
+                Match pkg = Regex.Match(relAssemblyName, @"(.+) (.+)");
                 if (pkg.Success)
                 {
                     // Use groups from the regex to get
@@ -1160,7 +1155,6 @@ namespace DRASANEX.nantToVSTools
                 string name = (string)entry.Value;
 
                 name = name.ToLower();
-                string ext = Path.GetExtension(name);
 
                 if (!ProjectReferenceNeeded(relAssemblyName, pkgName, assemblies))
                 {
@@ -1578,8 +1572,7 @@ namespace DRASANEX.nantToVSTools
                     settings.NewLineOnAttributes = true;
                     settings.CloseOutput = true;
 
-                    XmlWriter writer = null;
-                    writer = XmlWriter.Create(fileName, settings);
+                    XmlWriter writer = XmlWriter.Create(fileName, settings);
 
                     if (writer == null)
                     {
@@ -1751,7 +1744,7 @@ namespace DRASANEX.nantToVSTools
             }
         }
 
-        private void WriteProject_MSBuild(XmlTextWriter writer, string _fsprojPath)
+        private void WriteProject_MSBuild(XmlTextWriter writer, string fsprojPath)
         {
             writer.WriteStartElement("Project");
             writer.WriteAttributeString("DefaultTargets", "Build");
@@ -1765,7 +1758,7 @@ namespace DRASANEX.nantToVSTools
             }
             writer.WriteAttributeString("xmlns", "http://schemas.microsoft.com/developer/msbuild/2003");
 
-            WriteSettings_MSBuild(writer, _fsprojPath);
+            WriteSettings_MSBuild(writer, fsprojPath);
 
             WriteReferences(writer);
 
