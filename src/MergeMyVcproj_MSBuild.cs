@@ -69,10 +69,10 @@ namespace DRASANEX.nantToVSTools
 
             // The reference set is shared across all inputs, and every input's references go into
             // one ItemGroup.
-            Dictionary<string, bool> processedRefrences = new Dictionary<string, bool>();
+            Dictionary<string, bool> processedReferences = new Dictionary<string, bool>();
             writer.WriteStartElement("ItemGroup");
             for (int c = 0; c < xmlDocList.Count; c++)
-                MergeProjectReferences(writer, xmlDocList[c], config_conditions[c], processedRefrences);
+                MergeProjectReferences(writer, xmlDocList[c], config_conditions[c], processedReferences);
 
             writer.WriteEndElement();
 
@@ -100,7 +100,7 @@ namespace DRASANEX.nantToVSTools
             try
             {
                 using XmlTextWriter writer = CreateXmlWriter(Output + ".filters");
-                Dictionary<String, bool> processedRefrences = new Dictionary<String, bool>();
+                Dictionary<String, bool> processedItems = new Dictionary<String, bool>();
 
                 writer.WriteStartElement("ItemGroup");
 
@@ -141,10 +141,10 @@ namespace DRASANEX.nantToVSTools
 
                                         string key = child.Name + ":" + file;
 
-                                        if (!processedRefrences.ContainsKey(key))
+                                        if (!processedItems.ContainsKey(key))
                                         {
                                             WriteItem(writer, child);
-                                            processedRefrences.Add(key, true);
+                                            processedItems.Add(key, true);
                                         }
                                     }
                                 }
@@ -154,10 +154,10 @@ namespace DRASANEX.nantToVSTools
                                     // only repeats of the same node collapse to one.
                                     string key = node.Name + ":" + (node.Attributes["Include"] == null ? "" : node.Attributes["Include"].Value);
 
-                                    if (!processedRefrences.ContainsKey(key))
+                                    if (!processedItems.ContainsKey(key))
                                     {
                                         WriteItem(writer, node);
-                                        processedRefrences.Add(key, true);
+                                        processedItems.Add(key, true);
                                     }
                                 }
                             }
@@ -501,7 +501,7 @@ namespace DRASANEX.nantToVSTools
             return project_configs;
         }
 
-        protected void MergeProjectReferences(XmlTextWriter writer, XmlDocument doc, string condition, Dictionary<String, bool> processedRefrences)
+        protected void MergeProjectReferences(XmlTextWriter writer, XmlDocument doc, string condition, Dictionary<String, bool> processedReferences)
         {
             String output_dir = Path.GetDirectoryName(Output);
 
@@ -551,12 +551,9 @@ namespace DRASANEX.nantToVSTools
                         includeAtt.Value = file;
                     }
 
-                    // Both branches do the same thing: every child is written whether or not it
-                    // has an Include. Children are not de-duplicated against processedRefrences.
-                    if (includeAtt != null)
-                        WriteItem(writer, child, condition);
-                    else
-                        WriteItem(writer, child, condition);
+                    // Every child is written whether or not it has an Include. Children are not
+                    // de-duplicated against processedReferences.
+                    WriteItem(writer, child, condition);
                 }
             }
         }
@@ -714,9 +711,7 @@ namespace DRASANEX.nantToVSTools
             XmlNodeList nodes = GetFilteredNodes(groupName, condition, xmlDoc);
             foreach (XmlNode node in nodes)
             {
-                string rootName = node.Name;
-                string outerText = node.InnerText;
-                properties.Add(rootName, outerText);
+                properties.Add(node.Name, node.InnerText);
             }
             return properties;
         }
