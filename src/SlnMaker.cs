@@ -1657,7 +1657,6 @@ namespace DRASANEX.nantToVSTools
 			string version = EA.PackageSystem.PackageCore.PackageMap.Instance.GetMasterVersion(package, Project); 
 			if (version == null)
 			{
-				string msg = string.Format("ERROR:  You must specify a version for package '{0}' in your masterconfig.xml file.", package);
 				return true;
 			}
 
